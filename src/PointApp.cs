@@ -63,6 +63,30 @@ namespace SteriaApp
 		private System.Threading.Thread listenThread;
 		private System.Net.Sockets.TcpClient tcpClient;
 
+		public SteriaApp()
+		{
+			InitializeComponent();
+			firstActivation=true;
+			string exeMappe=Path.GetDirectoryName(typeof(SteriaApp).Assembly.Location);
+			configFile=Path.Combine(exeMappe, "PointApp.cfg");
+
+			// standard oppsett, skrive til konfigurasjonsfilen om den manglar
+			printerWidth=40;
+			commandArea=exeMappe;
+			tcpipport=9100;
+			SettOpp();
+			if(LoggingAktivert())
+				InitLogg();
+
+			steria=new SteriaPayApiClass();
+			steria.OnSteriaReturn+=SteriaReturn;
+			steria.OnSteriaStatus+=SteriaStatus;
+
+			tcpListener=new TcpListener(System.Net.IPAddress.Loopback, tcpipport);
+			listenThread=new Thread(new ThreadStart(ListenForClients));
+			listenThread.Start();
+		}
+
 		private bool LoggingAktivert()
 		{
 			if(File.Exists(LoggCfg))
@@ -223,6 +247,8 @@ namespace SteriaApp
 			if(disposing)
 			{
 				steria.spClose();
+				// Mono held ikkje ikonet i components, so det maa fjernast her
+				niBankterm.Dispose();
 				if (components != null) 
 				{
 					components.Dispose();
@@ -611,8 +637,9 @@ namespace SteriaApp
 
 					ASCIIEncoding encoder = new ASCIIEncoding();
 					UTF8Encoding encoding = new System.Text.UTF8Encoding();
-                    string strResponse = this.processCommand
-                        (encoder.GetString(message, 0, bytesRead));
+                    // kommandoen styrer vindauget, so den maa koeyrast paa traaden til vindauget
+                    string strResponse = (string)this.Invoke(new Func<string, string>(this.processCommand),
+                        encoder.GetString(message, 0, bytesRead));
                     if(strResponse != "")
                     {
                         clientStream.Write
