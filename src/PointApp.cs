@@ -238,6 +238,8 @@ namespace SteriaApp
 						MessageBox.Show ("En feil har oppstått\n\n" + e.ToString() + "\n" + e.StackTrace);
 				}
 			}
+			// mutexen maa leva heile tida programmet koeyrer
+			GC.KeepAlive(mut);
 		}
 
 		protected override void
@@ -586,6 +588,7 @@ namespace SteriaApp
 			{
 				string Tmp="OnSteriaReturn: Ukjent resultat: "+steria.result; 
 				AddToLogg(Tmp, true);				
+				sendToMelrefen("1", PrinterText);
 			}
 	
 			SetInteractiveState(true);
@@ -632,7 +635,8 @@ namespace SteriaApp
 						//a socket error has occured
 						AddToLogg("En socket error har oppstått", false);						
 						AddToLogg(e.Message, false);
-						break;
+						tcpClient.Close();
+						continue;
 					}
 
 					ASCIIEncoding encoder = new ASCIIEncoding();
@@ -800,7 +804,6 @@ namespace SteriaApp
                 AddToLogg("Ukjent kommandor fra Melrefen: "+line, false);
                 MessageBox.Show("Unknown command in command file!");
                 sRetVal = "1:ukjent kommando";
-                this.Exit();
 			}
             return sRetVal;
         }
@@ -906,7 +909,7 @@ namespace SteriaApp
 		public static string Error2Descr(int val)
 		{
 			string ret;
-			if(val==0 || val<0)
+			if(val==0)
 				return "Returned: OK";
 			if(val<0)
 				return "";

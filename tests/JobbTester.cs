@@ -118,13 +118,17 @@ namespace SteriaApp.Tests
 		}
 
 		[Fact]
-		public async Task UkjentKommandoAvsluttar()
+		public async Task UkjentKommandoOgBrotneSambandStopparIkkjeProgrammet()
 		{
 			Start();
 			Task<string> svar=Task.Run(() => Send("Hei"));
 			Svar("", "OK", () => true);
-			Svar("Obs!", "Yes", () => !uiTraad.IsAlive);
 			Assert.Equal("1:ukjent kommando", await svar);
+			// eit samband som vert brote utan data gir lesefeil (TcpClient.Close paa Mono sender FIN fyrst)
+			TcpClient brote=new TcpClient("127.0.0.1", port);
+			brote.LingerState=new LingerOption(true, 0);
+			brote.Client.Close();
+			Assert.Equal("1;feil i overfør", Send("OverfBel;100"));
 		}
 
 		[Fact]

@@ -7,7 +7,7 @@ namespace SteriaApp.Tests
 	{
 		[Theory]
 		[InlineData(0, "Returned: OK")]
-		[InlineData(-1, "Returned: OK")]
+		[InlineData(-1, "")]
 		[InlineData(113, "Illegal amount")]
 		[InlineData(128, "Cancel called when not in bank mode")]
 		[InlineData(129, "Unknown errorcode")]
