@@ -260,7 +260,7 @@ namespace SteriaApp
 		}
 		
 		private void
-			SofieApp_Closing(object sender, System.Windows.Forms.FormClosingEventArgs e)
+			SteriaApp_Closing(object sender, System.Windows.Forms.FormClosingEventArgs e)
 		{
 			// are we really sure?!
 			DialogResult Valg;
@@ -445,7 +445,7 @@ namespace SteriaApp
 			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
 			this.Text = "PointApp 1.2.5";
 			this.Activated += new System.EventHandler(this.SteriaApp_Activated);
-			this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.SofieApp_Closing);
+			this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.SteriaApp_Closing);
 			this.Load += new System.EventHandler(this.SteriaApp_Load);
 			this.uxBettermverktoy.ResumeLayout(false);
 			this.ResumeLayout(false);
