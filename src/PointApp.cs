@@ -13,16 +13,16 @@ namespace SteriaApp
 
 	public class SteriaApp : System.Windows.Forms.Form
 	{
-		public static short TRANS_KJOP= (short)48;
-		public static short TRANS_RETUR= (short)49;
-		public static short TRANS_ANNULER= (short)50;
-		public static short TRANS_KJOP_MED_UTTAK= (short)51;
-		public static short TRANS_INNSKUDD= (short)56;
-		public static short TRANS_UTTAK= (short)57;
+		public static short TRANS_KJOP= 48;
+		public static short TRANS_RETUR= 49;
+		public static short TRANS_ANNULER= 50;
+		public static short TRANS_KJOP_MED_UTTAK= 51;
+		public static short TRANS_INNSKUDD= 56;
+		public static short TRANS_UTTAK= 57;
 
-		public static short MODUS_NORMAL= (short)48;
-		public static short MODUS_FORESPORSEL= (short)49;
-		public static short MODUS_SIMULER= (short)50;
+		public static short MODUS_NORMAL= 48;
+		public static short MODUS_FORESPORSEL= 49;
+		public static short MODUS_SIMULER= 50;
 
 		private System.ComponentModel.IContainer components;
 
