@@ -470,7 +470,7 @@ namespace SteriaApp
 			AddToLogg("Manuell avstemming", false);
 			if(AdminFraMelrefen)
 				skjulVedReturn=true;
-			Admin(12592);
+			Admin((short)SECode.AdmCode.Avstemming);
 		}
 
 		private void uxXrapport_Click(object sender, System.EventArgs e)
@@ -797,7 +797,7 @@ namespace SteriaApp
 				AddToLogg("Starter avstemming fra Melrefen", false);
 				SetInteractiveState(false);
 				skjulVedReturn=true;
-				this.Admin(12592);
+				this.Admin((short)SECode.AdmCode.Avstemming);
 			}
 			else
 			{
