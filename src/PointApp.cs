@@ -558,16 +558,14 @@ namespace SteriaApp
 
 		private void SteriaReturn()
 		{
-			// denne funksjonen vert kalt fraa steria via delegwaten under...
-			SteriaReturnDelegate theRdel= new SteriaReturnDelegate (steria_OnSteriaReturn);
-			this.BeginInvoke(theRdel);
+			// denne funksjonen vert kalt fraa steria via delegaten under...
+			this.BeginInvoke(new SteriaReturnDelegate (steria_OnSteriaReturn));
 		}
 
 		private void SteriaStatus()
 		{
-			// denne funksjonen vert kalt fraa steria via delegwaten under...
-			SteriaReturnDelegate theSdel= new SteriaReturnDelegate (steria_OnSteriaStatus);
-			this.BeginInvoke(theSdel);
+			// denne funksjonen vert kalt fraa steria via delegaten under...
+			this.BeginInvoke(new SteriaReturnDelegate (steria_OnSteriaStatus));
 		}
 
 		private void steria_OnSteriaReturn()
@@ -586,8 +584,7 @@ namespace SteriaApp
 			}
 			else
 			{
-				string Tmp="OnSteriaReturn: Ukjent resultat: "+steria.result; 
-				AddToLogg(Tmp, true);				
+				AddToLogg("OnSteriaReturn: Ukjent resultat: "+steria.result, true);
 				sendToMelrefen("1", PrinterText);
 			}
 	
@@ -917,7 +914,7 @@ namespace SteriaApp
 			if(mod<0 || mod>28)
 				ret="Unknown errorcode";
 			else
-				ret=ect[val%100];
+				ret=ect[mod];
 			return ret;
 		}
 
